@@ -41,7 +41,7 @@ namespace LanviRia
         private static Stopwatch MLCommandStopWatch;
 
         private IContainer components;
-        private static LoggingLevelSwitch levelSwitch = new LoggingLevelSwitch(LogEventLevel.Information);
+        internal static LoggingLevelSwitch levelSwitch = new LoggingLevelSwitch(LogEventLevel.Information);
         private static readonly int MLCommandInterval = 5000;
 
         [System.Runtime.InteropServices.DllImport("wininet.dll")]
@@ -126,6 +126,11 @@ namespace LanviRia
             WatchDogTimer.Elapsed += OnWatchDogTimedEvent;
             WatchDogTimer.AutoReset = true;
             WatchDogTimer.Enabled = true;
+
+            var UpdateCoreTimer = new System.Timers.Timer(Settings.Default.UPDATE_CORE_INTERVAL);
+            UpdateCoreTimer.Elapsed += OnUpdateCoreTimedEvent;
+            UpdateCoreTimer.AutoReset = true;
+            UpdateCoreTimer.Enabled = true;
 
             try
             {

@@ -63,7 +63,7 @@ namespace LanviRia
             }
 
 
-            LoggingLevelSwitch levelSwitch = new LoggingLevelSwitch(LogEventLevel.Information);
+            LoggingLevelSwitch levelSwitch = MapleLeafContext.levelSwitch;
             levelSwitch.MinimumLevel = LogEventLevel.Verbose;
             Log.Logger = new LoggerConfiguration()
                 .WriteTo.File("MapleLeafGUI.log", fileSizeLimitBytes: 5000000, shared: true, rollOnFileSizeLimit: true, retainedFileCountLimit: 1)

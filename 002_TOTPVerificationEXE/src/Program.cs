@@ -14,11 +14,9 @@ namespace TOTPVerificationEXE
         public static void Main(string[] args)
         {
             bool result = false;
-            // This is parsed outside the try, so a missing or non-numeric step throws before
-            // output.txt is written.
-            int timeStep = Int32.Parse(args[1]);
             try
             {
+                int timeStep = Int32.Parse(args[1]);
                 RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\MapleLeaf", true);
                 string license = (string)key.GetValue("License");
 
