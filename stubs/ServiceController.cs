@@ -13,7 +13,7 @@ using System.Threading;
 
 namespace System.ServiceProcess
 {
-    public enum ServiceControllerStatus { Stopped = 1, StartPending = 2, StopPending = 3, Running = 4 }
+    public enum ServiceControllerStatus { Stopped = 1, Running = 4 }
 
     public class ServiceController
     {

@@ -22,8 +22,9 @@ namespace LanviRia
                 Log.Information("Core version installed " + installed + ", newest " + newest);
                 if (newest > installed)
                 {
-                    Log.Information("A new version of MapleLeaf (" + newest + ") is available.");
-                    MapleLeafContext.NotifyPopup("A new version of MapleLeaf (" + newest + ") is available.");
+                    var message = "A new version of MapleLeaf (" + newest + ") is available.";
+                    Log.Information(message);
+                    MapleLeafContext.NotifyPopup(message);
                 }
                 else if (notifyWhenUpToDate)
                 {

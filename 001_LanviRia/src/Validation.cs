@@ -25,7 +25,7 @@ namespace LanviRia
             AcceptButton = validate;
         }
 
-        internal void ValidateLicense(string licenseKey)
+        private void ValidateLicense(string licenseKey)
         {
             try
             {
