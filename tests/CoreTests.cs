@@ -50,6 +50,12 @@ namespace Tests
             MapleLeafContext.RestartMapleLeaf();
             Assert.NotEqual(before, File.ReadAllText(pidFile));
             Assert.Equal(ServiceControllerStatus.Running, Core.Status);
+
+            //A restart that fails leaves the watchdog on
+            LanviRia.Properties.Settings.Default["CORE_SERVICE_NAME"] = "NoSuchCore";
+            MapleLeafContext.RestartMapleLeaf();
+            LanviRia.Properties.Settings.Default["CORE_SERVICE_NAME"] = "MapleLeaf";
+            Assert.True(Globals.WATCHDOG_ENABLED);
         }
 
         [Fact]

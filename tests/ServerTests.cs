@@ -38,6 +38,9 @@ namespace Tests
             Assert.Equal(config, File.ReadAllText("config.ini"));
             Assert.Contains("license=PULL-LICENCE", File.ReadAllText(Path.Combine(Env.Backend, "config-changed.log")));
             Assert.False(MapleLeafContext.updateConfig());
+            //A config lacking a key is pulled once, not again and again
+            File.WriteAllText(Path.Combine(Env.Backend, "configs", "PULL-LICENCE.ini"), "[Settings]\nproxy = " + EncryptionManager.encrypt("proxy.test:3128") + "\n");
+            Assert.True(System.Threading.Tasks.Task.Run(() => MapleLeafContext.updateConfig()).Wait(5000));
             Env.Key.SetValue("License", "UNKNOWN-LICENCE");
             Assert.False(MapleLeafContext.updateConfig());
         }

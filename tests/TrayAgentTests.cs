@@ -42,7 +42,7 @@ namespace Tests
             var app = AppDomain.CurrentDomain.BaseDirectory;
             var log = Path.Combine(app, "MapleLeafGUI.log");
             File.Delete(log);
-            File.WriteAllText(Path.Combine(app, "config.ini"), "[Settings]\nproxy = " + EncryptionManager.encrypt("localhost:3128") + "\nenable-logging = " + EncryptionManager.encrypt("false") + "\n");
+            File.WriteAllText(Path.Combine(app, "config.ini"), "[Settings]\nproxy = localhost:3128\nenable-logging = " + EncryptionManager.encrypt("false") + "\n");
             File.WriteAllText(Path.Combine(app, @"C:\Windows\WinHandle.exe"), "filter");
             File.WriteAllText("/WinHandle.exe", "filter");
             Func<string> logged = () =>
@@ -59,6 +59,8 @@ namespace Tests
             {
                 Assert.True(Env.WaitFor(() => logged().Contains("Logging Set to Warning."), 30));
                 Assert.DoesNotContain("Done reading config file", logged());
+                //The proxy is not Base64: the agent logs it and goes on
+                Assert.True(Env.WaitFor(() => logged().Contains("Problem parsing config file")));
                 File.Delete("/WinHandle.exe");
                 Assert.True(Env.WaitFor(() => File.Exists("/WinHandle.exe")));
                 Env.Start("xdotool", "sleep 4 mousemove 12 12 click 3 sleep 1 key Up Return", ":51");

@@ -28,7 +28,7 @@ namespace LanviRia
             try
             {
                 var settings = new FileIniDataParser().ReadFile(configFile, System.Text.Encoding.ASCII)["Settings"];
-                return settings.ContainsKey("proxy") && settings.ContainsKey("enable-logging");
+                return settings != null;
             }
             catch (System.Exception)
             {

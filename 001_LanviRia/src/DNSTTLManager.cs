@@ -70,7 +70,8 @@ namespace LanviRia
                 try
                 {
                     // Reading the cached IP address from the Registry
-                    cachedIp = ((string)Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\MapleLeaf", true).GetValue("CachedIP")).Split(':')[0];
+                    using (var key = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\MapleLeaf", true))
+                        cachedIp = ((string)key.GetValue("CachedIP")).Split(':')[0];
                     //Function that gets the current IP associated with the ProxyServer
                     string hostentry = Dns.GetHostEntry(proxyServer).AddressList[0].ToString();
                     Log.Debug("Checking IP address of proxy " + proxyServer + " against cached value " + cachedIp);

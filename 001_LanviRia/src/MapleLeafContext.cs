@@ -232,7 +232,7 @@ namespace LanviRia
                 Log.Debug("Done starting DNSManager");
 
             }
-            catch (ParsingException ex)
+            catch (Exception ex)
             {
 
                 Log.Error("Problem parsing config file during config startup" + "\n" + ex.Message);
@@ -300,6 +300,7 @@ namespace LanviRia
                 }
                 catch (Exception e)
                 {
+                    Globals.WATCHDOG_ENABLED = true;
                     NotifyPopup("Error in reading config file. There may be a syntax error in the file." + e.Message);
 
                 }

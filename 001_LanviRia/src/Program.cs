@@ -88,7 +88,6 @@ namespace LanviRia
             }
 
             mutex.ReleaseMutex();
-            GC.KeepAlive(mutex);
 
             var filter = new System.IO.FileSystemWatcher(System.IO.Path.GetPathRoot(filePathToWatchFilterExe))
             {
@@ -107,6 +106,7 @@ namespace LanviRia
 
             //Start the GUI context
             Application.Run(new MapleLeafContext());
+            GC.KeepAlive(mutex);
 
         }
 
