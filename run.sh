@@ -4,8 +4,8 @@
 # Control Manager. The core stand-in goes on running after the agent exits, as a service does.
 set -e
 cd "$(dirname "$0")"
-dotnet build -v q 001_LanviRia/LanviRia.csproj
-app=001_LanviRia/bin/Debug/net48
+dotnet build -v q LanviRia/LanviRia.csproj
+app=LanviRia/bin/Debug/net48
 sh stubs/build.sh $app
 data=${BACKEND_DIR:-/tmp/mapleleaf-backend}
 mkdir -p $data/configs
