@@ -64,7 +64,7 @@ namespace Tests
             using (var toAgent = new NamedPipeServerStream("TestPipe1", PipeDirection.Out))
             using (var toCore = new NamedPipeServerStream("TestPipe2", PipeDirection.In))
             {
-                new Client() { PipeName = @"\\.\pipe\TestPipe1" }.MoniterPipe();
+                new Client() { PipeName = @"\\.\pipe\TestPipe1" }.MonitorPipe();
                 toAgent.WaitForConnection();
                 new StreamWriter(toAgent) { AutoFlush = true }.WriteLine("core status ok");
                 Assert.True(Env.WaitFor(() => Env.WasLogged("Message from TestPipe1: core status ok")));

@@ -73,11 +73,11 @@ namespace LanviRia
                     using (var key = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\MapleLeaf", true))
                         cachedIp = ((string)key.GetValue("CachedIP")).Split(':')[0];
                     //Function that gets the current IP associated with the ProxyServer
-                    string hostentry = Dns.GetHostEntry(proxyServer).AddressList[0].ToString();
+                    string proxyIp = Dns.GetHostEntry(proxyServer).AddressList[0].ToString();
                     Log.Debug("Checking IP address of proxy " + proxyServer + " against cached value " + cachedIp);
-                    if (hostentry != "")
+                    if (proxyIp != "")
                     {
-                        Log.Debug("Lookup IP = " + hostentry);
+                        Log.Debug("Lookup IP = " + proxyIp);
                     }
                     else
                     {
@@ -87,10 +87,10 @@ namespace LanviRia
                     //Compare the Proxy's current IP with the cached value. If they do not match,
                     //and the Proxy is not pointing to a blocking server, trigger a MapleLeaf Restart
 
-                    if (hostentry != cachedIp)
+                    if (proxyIp != cachedIp)
                     {
                         //We're pointing at the blocking server, we're not really interested in change
-                        if (hostentry != Settings.Default.BLOCKING_IP)
+                        if (proxyIp != Settings.Default.BLOCKING_IP)
                         {
                             Log.Debug("MapleLeaf will be restarted");
                             MapleLeafContext.RestartMapleLeaf();
@@ -103,16 +103,16 @@ namespace LanviRia
                         Log.Debug("MapleLeaf will not be restarted");
                     }
                 }
-                catch (Exception exDnsPayload)
+                catch (Exception exDns)
                 {
-                    Log.Warning("Error in calculating DNS TTL " + exDnsPayload.Message);
+                    Log.Warning("Error in calculating DNS TTL " + exDns.Message);
                 }
 
 
             }
-            catch (Exception exCheckDnsPayload)
+            catch (Exception exCheckDns)
             {
-                Log.Warning("Error in calculating DNS TTL " + exCheckDnsPayload.Message);
+                Log.Warning("Error in calculating DNS TTL " + exCheckDns.Message);
             }
         }
 

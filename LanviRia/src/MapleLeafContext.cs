@@ -108,9 +108,9 @@ namespace LanviRia
 
                     Log.Debug("Posting to Odoo because no config file found at install time.");
                     NotifyPopup("Updating configuration update time on server.");
-                    ConfigUpdater ucu = new ConfigUpdater();
+                    ConfigUpdater configUpdater = new ConfigUpdater();
                     licenseKey = (string)Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\MapleLeaf", true).GetValue("License");
-                    ucu.postConfigChanged(licenseKey);
+                    configUpdater.postConfigChanged(licenseKey);
                 }
 
             }
@@ -184,7 +184,7 @@ namespace LanviRia
                 if (!(pipeClient1.Connected))
                 {
                     pipeClient1.PipeName = @"\\.\pipe\MapleLeafPipe1";
-                    pipeClient1.MoniterPipe();
+                    pipeClient1.MonitorPipe();
                 }
                 
                 pipeClient2 = new Client();
@@ -313,17 +313,17 @@ namespace LanviRia
         public static bool updateConfig()
         {
 
-            var ucu = new ConfigUpdater();
+            var configUpdater = new ConfigUpdater();
             bool bIsChangeNeeded = false;
 
             do
             {
                 try
                 {
-                    var prevConfigurationData = ucu.getConfigDataFromDisc();
-                    var licenseKey1 = (string)Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\MapleLeaf", true).GetValue("License");
-                    ucu.getConfigFromServer(licenseKey1);
-                    var newConfigurationData = ucu.getConfigDataFromDisc();
+                    var prevConfigurationData = configUpdater.getConfigDataFromDisc();
+                    var licenseKey = (string)Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\MapleLeaf", true).GetValue("License");
+                    configUpdater.getConfigFromServer(licenseKey);
+                    var newConfigurationData = configUpdater.getConfigDataFromDisc();
 
                     if (FileEquals(prevConfigurationData, newConfigurationData))
                     {
@@ -333,7 +333,7 @@ namespace LanviRia
                     {
 
                         bIsChangeNeeded = true;
-                        ucu.postConfigChanged(licenseKey1);
+                        configUpdater.postConfigChanged(licenseKey);
                     }
                 }
                 catch (Exception e)
@@ -342,7 +342,7 @@ namespace LanviRia
                     return false;
                 }
 
-            } while (!ucu.checkConfigOnDisc());
+            } while (!configUpdater.checkConfigOnDisc());
 
             return bIsChangeNeeded;
 

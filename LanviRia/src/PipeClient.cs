@@ -22,7 +22,7 @@ namespace PipeClient
         }
 
         //Reads the core's messages in the background, connecting again whenever the core goes away
-        public void MoniterPipe()
+        public void MonitorPipe()
         {
             new Thread(() =>
             {

@@ -74,11 +74,11 @@ namespace LanviRia
 
             bool IsSingleInstanceRunning()
             {
-                bool isGuiRunning;
+                bool isOnlyInstance;
 
-                mutex = new Mutex(true, Process.GetCurrentProcess().ProcessName + Environment.UserName, out isGuiRunning);
-                Log.Debug("isSingleInstanceRunning = " + isGuiRunning.ToString());
-                return isGuiRunning;
+                mutex = new Mutex(true, Process.GetCurrentProcess().ProcessName + Environment.UserName, out isOnlyInstance);
+                Log.Debug("isSingleInstanceRunning = " + isOnlyInstance.ToString());
+                return isOnlyInstance;
             }
 
             if (!IsSingleInstanceRunning() || !isAnybodyLoggedOn())
