@@ -16,7 +16,7 @@ namespace LanviRia
 
         public void DoMonitor()
         {
-            System.Threading.Thread DNSMonitorThread = new System.Threading.Thread(new System.Threading.ThreadStart(DnsCheckFunction));
+            System.Threading.Thread DNSMonitorThread = new System.Threading.Thread(DnsCheckFunction);
             DNSMonitorThread.Start();
         }
 
@@ -43,12 +43,12 @@ namespace LanviRia
                         Log.Debug("Setting Up TTL Trigger");
                         TTLTrigger ttlTrigger = new TTLTrigger(proxyServer);
                         isDone = false;
-                        ttlTrigger.OnTtlTriggered += new Action(() =>
+                        ttlTrigger.OnTtlTriggered += () =>
                         {
                             Log.Debug("DNS TTL has expired, checking to see whether MapleLeaf needs to be restarted or not.");
                             CheckDNS();
                             isDone = true;
-                        });
+                        };
                     }
                     System.Threading.Thread.Sleep(1000);
                 }

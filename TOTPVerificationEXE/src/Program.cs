@@ -23,8 +23,7 @@ namespace TOTPVerificationEXE
                 license = mask(license);
 
                 var totp = new Totp(OtpNet.Base32Encoding.ToBytes(new Base32Encoder().Encode(license)), timeStep);
-                DateTime time = new DateTime();
-                time = DateTime.UtcNow;
+                DateTime time = DateTime.UtcNow;
                 long timeStepMatched;
                 // Window (1,1) accepts the previous, current and next step.
                 result = totp.VerifyTotp(time, args[0], out timeStepMatched, new VerificationWindow(1,1));
@@ -55,7 +54,7 @@ namespace TOTPVerificationEXE
             try
             {
                 byte[] encodedBytes = Convert.FromBase64String(input);
-                var newString = new string(ROT13(new string(System.Text.Encoding.UTF8.GetString(encodedBytes, 0, encodedBytes.Length).Select(c => char.IsLetter(c) ? (char.IsUpper(c) ? char.ToLower(c) : char.ToUpper(c)) : c).ToArray())).ToCharArray());
+                var newString = ROT13(new string(System.Text.Encoding.UTF8.GetString(encodedBytes, 0, encodedBytes.Length).Select(c => char.IsLetter(c) ? (char.IsUpper(c) ? char.ToLower(c) : char.ToUpper(c)) : c).ToArray()));
                 char[] charArray = newString.ToCharArray();
                 Array.Reverse(charArray);
                 return new string(charArray);
